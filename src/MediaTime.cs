@@ -34,13 +34,13 @@ internal static class MediaTime
         }
 
         var raw = value.Trim().ToLowerInvariant().Replace(',', '.');
-        // "ms" must be tested before the plain 'm' arm, otherwise "500ms" would be read as
-        // minutes.
+        // "ms" ends in 's', so it must be tested before the plain 's' arm, otherwise "500ms" would
+        // be read as seconds.
         double unit = raw[^1] switch
         {
             'h' => 3600,
-            'm' when raw.EndsWith("ms", StringComparison.Ordinal) => 0.001,
             'm' => 60,
+            's' when raw.EndsWith("ms", StringComparison.Ordinal) => 0.001,
             's' => 1,
             _ => 0
         };
