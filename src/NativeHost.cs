@@ -89,7 +89,7 @@ internal static class NativeHost
 
     private static void StartJobWindow(string jobPath)
     {
-        var startInfo = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
+        var startInfo = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true };
         startInfo.ArgumentList.Add("--job");
         startInfo.ArgumentList.Add(jobPath);
         Process.Start(startInfo);
