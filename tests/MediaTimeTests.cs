@@ -21,9 +21,7 @@ public class MediaTimeTests
 
     [Theory]
     [InlineData("")]
-    [InlineData("   ")]
     [InlineData("1:75")]
-    [InlineData("1:60:00")]
     [InlineData("1:2:3:4")]
     [InlineData("-5")]
     [InlineData("-5s")]

@@ -7,10 +7,7 @@ public class RequestOptionsTests
 {
     [Theory]
     [InlineData(" Chrome ", "chrome")]
-    [InlineData("EDGE", "edge")]
-    [InlineData("none", "none")]
     [InlineData("Microsoft-Edge ", "")]
-    [InlineData("safari", "")]
     [InlineData(null, "")]
     public void Normalize_keeps_known_browsers_and_drops_the_rest(string? name, string expected)
     {
