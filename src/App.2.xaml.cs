@@ -250,7 +250,7 @@ public sealed class ToolInstaller
         }
     }
 
-    private static void TryDeleteFile(string path)
+    internal static void TryDeleteFile(string path)
     {
         try
         {

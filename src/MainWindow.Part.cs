@@ -65,7 +65,7 @@ public partial class MainWindow
     {
         var height = int.TryParse(item.Quality, NumberStyles.None, CultureInfo.InvariantCulture, out var limit) ? $"[height<={limit}]" : "";
         var args = new List<string> { "--no-playlist", "--no-warnings", "-f", $"b{height}[vcodec!=none][acodec!=none]/b", "--dump-single-json" };
-        AddYtDlpRequestArgs(args, item, item.RequestHeaders.ContainsKey("Cookie") ? "" : BrowserCookieSource.Resolve(_settings.Browser));
+        AddYtDlpRequestArgs(args, item, CookieBrowser(item));
         args.AddRange(["--", item.Url]);
         var json = "";
         var lastError = "";
