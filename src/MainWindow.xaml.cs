@@ -386,7 +386,16 @@ public partial class MainWindow : Window
         client.DefaultRequestHeaders.UserAgent.ParseAdd("DalsaTia/" + CurrentAppVersion);
         // The JSON manifest is tried first; the HTML page is read only when the manifest request
         // fails or gives no usable version.
-        return await TryReadUpdateManifestAsync(client, token) ?? await TryReadUpdatePageAsync(client, token);
+        AppUpdateInfo? update = null;
+        try
+        {
+            update = await TryReadUpdateManifestAsync(client, token);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or JsonException)
+        {
+        }
+
+        return update ?? await TryReadUpdatePageAsync(client, token);
     }
 
     private static async Task<AppUpdateInfo?> TryReadUpdateManifestAsync(HttpClient client, CancellationToken token)
@@ -441,14 +450,15 @@ public partial class MainWindow : Window
     private async Task<bool> DownloadAndStartInstallerAsync(AppUpdateInfo update, CancellationToken token)
     {
         // The installer runs only from an absolute https address on the one expected host whose
-        // path ends in ".exe"; anything else, including a page address or a relative link, opens
-        // in the default browser instead and reports false so no shutdown follows.
+        // path ends in ".exe"; any other web address opens in the default browser instead, and
+        // anything that is not an http or https address opens the update page; both report false
+        // so no shutdown follows.
         if (!Uri.TryCreate(update.Url, UriKind.Absolute, out var downloadUri) ||
             !downloadUri.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) ||
             !downloadUri.Host.Equals("downloads.example", StringComparison.OrdinalIgnoreCase) ||
             !downloadUri.AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
         {
-            Process.Start(new ProcessStartInfo(string.IsNullOrWhiteSpace(update.Url) ? UpdatePageUrl : update.Url) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(downloadUri?.Scheme is "http" or "https" ? update.Url : UpdatePageUrl) { UseShellExecute = true });
             return false;
         }
 

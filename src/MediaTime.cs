@@ -47,7 +47,7 @@ internal static class MediaTime
         if (unit > 0)
         {
             var number = raw.EndsWith("ms", StringComparison.Ordinal) ? raw[..^2] : raw[..^1];
-            if (double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out var scalar) && scalar >= 0)
+            if (double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out var scalar) && scalar >= 0 && scalar * unit < TimeSpan.MaxValue.TotalSeconds)
             {
                 result = TimeSpan.FromSeconds(scalar * unit);
                 return true;
@@ -65,7 +65,7 @@ internal static class MediaTime
             var seconds = parts.Length == 3 ? numbers[2] : numbers[1];
             // Minutes and seconds must stay below 60, so "1:75" is rejected rather than carried
             // over.
-            if (hours >= 0 && minutes is >= 0 and < 60 && seconds is >= 0 and < 60)
+            if (hours >= 0 && hours < (int)TimeSpan.MaxValue.TotalHours && minutes is >= 0 and < 60 && seconds is >= 0 and < 60)
             {
                 result = new TimeSpan(hours, minutes, seconds);
                 return true;
@@ -73,7 +73,7 @@ internal static class MediaTime
         }
 
         // A bare number is read as seconds, so "90" and "1.5" both parse.
-        if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds2) && seconds2 >= 0)
+        if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds2) && seconds2 >= 0 && seconds2 < TimeSpan.MaxValue.TotalSeconds)
         {
             result = TimeSpan.FromSeconds(seconds2);
             return true;
