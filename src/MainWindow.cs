@@ -402,11 +402,11 @@ namespace DalsaTia
         /// </summary>
         private static string RussianLinkWord(int count)
         {
-            var n = Math.Abs(count) % 100;
-            var n1 = n % 10;
-            if (n > 10 && n < 20) return "ссылок";
-            if (n1 == 1) return "ссылка";
-            if (n1 is >= 2 and <= 4) return "ссылки";
+            var lastTwoDigits = Math.Abs(count) % 100;
+            var lastDigit = lastTwoDigits % 10;
+            if (lastTwoDigits > 10 && lastTwoDigits < 20) return "ссылок";
+            if (lastDigit == 1) return "ссылка";
+            if (lastDigit is >= 2 and <= 4) return "ссылки";
             return "ссылок";
         }
 
@@ -431,7 +431,7 @@ namespace DalsaTia
             OverallProgressText.Text = $"{done}/{total} • {pct:0}%";
         }
 
-        private void SetReadyPill(string text, string color)
+        private void SetStatusPill(string text, string color)
         {
             StatusPillText.Text = text;
             // Colors are hex strings. ConvertFromString throws if one is malformed.
@@ -444,22 +444,22 @@ namespace DalsaTia
             switch (state)
             {
                 case UiRunState.Running:
-                    SetReadyPill(T("РАБОТАЕТ", "RUNNING"), "#4A1722");
+                    SetStatusPill(T("РАБОТАЕТ", "RUNNING"), "#4A1722");
                     break;
                 case UiRunState.Done:
-                    SetReadyPill(T("ГОТОВО", "DONE"), "#214D3B");
+                    SetStatusPill(T("ГОТОВО", "DONE"), "#214D3B");
                     break;
                 case UiRunState.Cancelled:
-                    SetReadyPill(T("ОТМЕНЕНО", "CANCELLED"), "#5B2D30");
+                    SetStatusPill(T("ОТМЕНЕНО", "CANCELLED"), "#5B2D30");
                     break;
                 case UiRunState.Error:
-                    SetReadyPill(T("ОШИБКА", "ERROR"), "#5B2D30");
+                    SetStatusPill(T("ОШИБКА", "ERROR"), "#5B2D30");
                     break;
                 case UiRunState.Paused:
-                    SetReadyPill(T("ПАУЗА", "PAUSED"), "#40305C");
+                    SetStatusPill(T("ПАУЗА", "PAUSED"), "#40305C");
                     break;
                 default:
-                    SetReadyPill(T("ГОТОВ", "READY"), "#303744");
+                    SetStatusPill(T("ГОТОВ", "READY"), "#303744");
                     break;
             }
         }

@@ -73,9 +73,9 @@ internal static class MediaTime
         }
 
         // A bare number is read as seconds, so "90" and "1.5" both parse.
-        if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds2) && seconds2 >= 0 && seconds2 < TimeSpan.MaxValue.TotalSeconds)
+        if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var bareSeconds) && bareSeconds >= 0 && bareSeconds < TimeSpan.MaxValue.TotalSeconds)
         {
-            result = TimeSpan.FromSeconds(seconds2);
+            result = TimeSpan.FromSeconds(bareSeconds);
             return true;
         }
 
