@@ -1,6 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -77,8 +75,6 @@ public class App : Application
     }
 
     [STAThread]
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "10.0.9.0")]
     public static void Main()
     {
         var app = new App();

@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         string DefaultName,
         string MimeKind);
 
-    private sealed partial record GoogleWorkspacePlaceholderExport(
+    private sealed record GoogleWorkspacePlaceholderExport(
         FileInfo File,
         GoogleWorkspaceExportInfo Export,
         string DocumentId,

@@ -443,7 +443,7 @@ public partial class MainWindow : Window
 
         // The second pattern is tried when the setup link is missing or its version cannot be
         // read; its result points at the page, which the installer step then opens in the browser.
-        var fallbackVersion = NormalizeVersion(SetupVersionRegex.Match(html).Groups["version"].Value)!;
+        var fallbackVersion = NormalizeVersion(SetupVersionRegex.Match(html).Groups["version"].Value);
         return string.IsNullOrWhiteSpace(fallbackVersion) ? null : new AppUpdateInfo(fallbackVersion, UpdatePageUrl, null, fallbackVersion);
     }
 
